@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using ModelContextProtocol.Server;
-using CyneRex.AI.McpHosting.Redaction;
 using CyneRex.AI.MCP.ZennoPoster.Abstractions.Interfaces;
 using CyneRex.AI.MCP.ZennoPoster.DTOs;
 using CyneRex.PublicApi.ZennoPoster.Dtos;
