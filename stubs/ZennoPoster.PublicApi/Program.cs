@@ -76,13 +76,13 @@ Map("GET", "capabilities", "capabilities", null, 0, (HttpContext ctx) =>
     {
         Tier = $"T{key.Tier}",
         Scopes = key.Scopes.ToList(),
-        Operations = operations.Select(o => new OperationCapability
+        Operations = operations.Select(o => (o, Reason: Denial(key, o.Scope, o.Tier))).Select(d => new OperationCapability
         {
-            Operation = o.Operation,
-            Scope = o.Scope,
-            Tier = $"T{o.Tier}",
-            Available = Denial(key, o.Scope, o.Tier) is null,
-            Reason = Denial(key, o.Scope, o.Tier),
+            Operation = d.o.Operation,
+            Scope = d.o.Scope,
+            Tier = $"T{d.o.Tier}",
+            Available = d.Reason is null,
+            Reason = d.Reason,
         }).ToList(),
     };
 });
