@@ -50,8 +50,8 @@ internal static class ToolArgumentJson
 
             case JsonValueKind.String:
             {
-                var raw_ = raw.GetString();
-                if (string.IsNullOrWhiteSpace(raw_))
+                var json = raw.GetString();
+                if (string.IsNullOrWhiteSpace(json))
                 {
                     error = $"'{argumentName}' is required.";
                     return false;
@@ -59,7 +59,7 @@ internal static class ToolArgumentJson
 
                 try
                 {
-                    using var doc = JsonDocument.Parse(raw_);
+                    using var doc = JsonDocument.Parse(json);
                     element = doc.RootElement.Clone();
                     return true;
                 }
