@@ -67,17 +67,17 @@ public class Program
         // in-memory overrides for the 'ZennoPoster' section, and a deprecation
         // warning is written once at startup.
         IDictionary<string, string> legacyOverrides = LegacyConfigSection.ResolveOverrides(
-            builder.Configuration.AsEnumerable(), "ZennoPosterApi", "ZennoPoster");
+            builder.Configuration.AsEnumerable(), ZennoPosterApiOptions.LegacySectionName, ZennoPosterApiOptions.SectionName);
         if (legacyOverrides.Count > 0)
         {
             builder.Configuration.AddInMemoryCollection(legacyOverrides);
         }
-        if (LegacyConfigSection.HasValues(builder.Configuration.AsEnumerable(), "ZennoPosterApi"))
+        if (LegacyConfigSection.HasValues(builder.Configuration.AsEnumerable(), ZennoPosterApiOptions.LegacySectionName))
         {
             using var loggerFactory = LoggerFactory.Create(b => b.AddConsole());
             loggerFactory.CreateLogger("Program").LogWarning(
                 "Configuration section '{LegacySection}' is deprecated and will be removed in a future release; rename it to '{Section}'.",
-                "ZennoPosterApi", "ZennoPoster");
+                ZennoPosterApiOptions.LegacySectionName, ZennoPosterApiOptions.SectionName);
         }
         // ----------------------------------------------------------------------
 
@@ -85,7 +85,7 @@ public class Program
         // --host-provisioned-token overlay.
         builder.Services.Configure<ZennoPosterApiOptions>(options =>
         {
-            builder.Configuration.GetSection("ZennoPoster").Bind(options);
+            builder.Configuration.GetSection(ZennoPosterApiOptions.SectionName).Bind(options);
         });
 
         if (args.Contains("--host-provisioned-token"))
